@@ -4,6 +4,9 @@ using System.Windows;
 
 namespace PrileVio;
 
+/// <summary>
+/// Interaction logic for App.xaml
+/// </summary>
 public partial class App : Application
 {
     protected override void OnStartup(StartupEventArgs e)
