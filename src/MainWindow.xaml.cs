@@ -37,6 +37,9 @@ public partial class MainWindow : Window
 		preferences = PlayerPreferences.Defaults(configuration);
 		try { preferences = PlayerPreferences.Load(configuration); }
 		catch { statusKey = "InvalidPreferences"; }
+		// Partial downloads left by a launcher that was closed mid-update are removed now, unless
+		// another launcher is updating the same folder.
+		DownloadWorkspace.CleanIfIdle(preferences.ClientFolder);
 		T.SetLanguage(preferences.Language);
 		if (configuration.ManifestUrl.Length == 0)
 		{
@@ -44,6 +47,8 @@ public partial class MainWindow : Window
 			if (statusKey != "InvalidConfig") statusKey = "UpdateUnavailable";
 			Update.IsEnabled = false;
 		}
+		// With AutoUpdate the first check starts as soon as the window is shown.
+		else if (configuration.AutoUpdate) Loaded += UpdateClick;
 		ApplyLanguage();
 		// While an operation runs, the first close request only cancels it and stays open, so the
 		// window must be closed again afterwards. A launcher restart skips this so Shutdown is not
