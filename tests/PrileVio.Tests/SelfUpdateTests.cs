@@ -13,6 +13,8 @@ public class SelfUpdateTests
     /// <summary>A managed assembly whose file version is above the test assembly's version.</summary>
     static readonly string ReleasePath = typeof(Assert).Assembly.Location;
     static readonly string ReleaseVersion = FileVersionInfo.GetVersionInfo(ReleasePath).FileVersion!;
+    /// <summary>The new launcher of the helper tests: it acknowledges into the folder it is given.</summary>
+    const string NewLauncher = "#!/bin/sh\necho ready > \"$2/ready\"\n";
 
     [Fact]
     public async Task Prepare_downloads_a_newer_release_and_Dispose_removes_it_before_Install()
@@ -77,18 +79,18 @@ public class SelfUpdateTests
     [Fact]
     public void Helper_installs_new_exe_and_removes_the_folder_once_the_new_launcher_is_ready()
     {
-        var (target, folder) = LayOut("#!/bin/sh\necho ready > \"$2/ready\"\n", sha256: null);
+        var (target, folder) = LayOut(sha256: null);
 
         RunHelper(folder);
 
-        Assert.Equal("#!/bin/sh\necho ready > \"$2/ready\"\n", File.ReadAllText(target));
+        Assert.Equal(NewLauncher, File.ReadAllText(target));
         Assert.False(Directory.Exists(folder));
     }
 
     [Fact]
     public void Helper_keeps_the_old_launcher_and_restarts_it_as_failed_on_a_wrong_hash()
     {
-        var (target, folder) = LayOut("#!/bin/sh\necho ready > \"$2/ready\"\n", sha256: new string('0', 64));
+        var (target, folder) = LayOut(sha256: new string('0', 64));
         string old = File.ReadAllText(target);
 
         RunHelper(folder);
@@ -110,12 +112,12 @@ public class SelfUpdateTests
     /// Lays out a launcher and an operation folder as Prepare does. The old launcher is a script
     /// that records the arguments it was started with.
     /// </summary>
-    static (string Target, string Folder) LayOut(string newLauncher, string? sha256)
+    static (string Target, string Folder) LayOut(string? sha256)
     {
         string root = Directory.CreateTempSubdirectory("prilevio-helper-").FullName;
         string target = Path.Combine(root, "PrileVio.exe"), folder = Directory.CreateDirectory(Path.Combine(root, "operation")).FullName;
         File.WriteAllText(target, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/started\"\n");
-        File.WriteAllText(Path.Combine(folder, "new.exe"), newLauncher);
+        File.WriteAllText(Path.Combine(folder, "new.exe"), NewLauncher);
         foreach (string file in new[] { target, Path.Combine(folder, "new.exe") })
             File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         byte[] bytes = File.ReadAllBytes(Path.Combine(folder, "new.exe"));
