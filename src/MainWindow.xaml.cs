@@ -305,8 +305,8 @@ public partial class MainWindow : Window
 		Progress.Value = 0; PercentLabel.Text = "0%";
 		bootCancelled = false;
 		// The self-update runs first. SkipLauncherUpdate is consumed by one click only.
-		if (!SkipLauncherUpdate && await CheckLauncherUpdate()) return;
-		SkipLauncherUpdate = false;
+		if (SkipLauncherUpdate) SkipLauncherUpdate = false;
+		else if (await CheckLauncherUpdate()) return;
 		if (bootCancelled) return;
 		Play.IsEnabled = false; SettingsButton.IsEnabled = false;
 		cancellation = new CancellationTokenSource();
