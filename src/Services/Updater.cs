@@ -183,7 +183,7 @@ public sealed class Updater(string root, int downloadThreads = 4, int verificati
 
         if (!pending.IsEmpty)
         {
-            var total2 = pending.Sum(f => (double)f.Size);
+            var pendingTotal = pending.Sum(f => (double)f.Size);
             var received = 0.0;
             var lastReport = 0L;
             var finished = 0;
@@ -197,7 +197,7 @@ public sealed class Updater(string root, int downloadThreads = 4, int verificati
 
             Directory.CreateDirectory(tempRoot);
 
-            void report(string key, params object?[] arguments)
+            void report(string key, params object[] arguments)
             {
                 // Shows the first active transfer, or otherwise the last completed one.
                 var transfer = completedTransfer;
@@ -212,7 +212,7 @@ public sealed class Updater(string root, int downloadThreads = 4, int verificati
 
                 // Downloading fills 25–99% by bytes. For example, 50 MB of 200 MB gives 25 + 74 ×
                 // 0.25 = 43.5. Math.Max avoids dividing by zero when every pending file is empty.
-                progress.Report(new UpdateProgress(key, 25 + 74 * received / Math.Max(total2, 1), arguments)
+                progress.Report(new UpdateProgress(key, 25 + 74 * received / Math.Max(pendingTotal, 1), arguments)
                 {
                     Transfer = transfer
                 });
@@ -241,7 +241,7 @@ public sealed class Updater(string root, int downloadThreads = 4, int verificati
                     lock (progressLock)
                     {
                         active[f.Path] = (0, f.Size, Stopwatch.StartNew());
-                        report("DownloadProgress", finished, pending.Count, received / (1 << 20), total2 / (1 << 20));
+                        report("DownloadProgress", finished, pending.Count, received / (1 << 20), pendingTotal / (1 << 20));
                     }
 
                     await using (var source = await response.Content.ReadAsStreamAsync(token))
@@ -268,7 +268,7 @@ public sealed class Updater(string root, int downloadThreads = 4, int verificati
                                     if (Environment.TickCount64 - lastReport >= 100)
                                     {
                                         lastReport = Environment.TickCount64;
-                                        report("DownloadProgress", finished, pending.Count, received / (1 << 20), total2 / (1 << 20));
+                                        report("DownloadProgress", finished, pending.Count, received / (1 << 20), pendingTotal / (1 << 20));
                                     }
                                 }
                             }
