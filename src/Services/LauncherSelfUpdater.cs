@@ -100,7 +100,7 @@ public sealed class LauncherSelfUpdater:IDisposable
             // From here the helper owns the folder, and Dispose leaves it alone.
             handedOff=true;
         }
-        catch(Exception error)
+        catch
         {
             // The helper is killed on failure so no swap happens later.
             if(!helper.HasExited){helper.Kill();await helper.WaitForExitAsync();}
