@@ -92,7 +92,7 @@ public sealed class DownloadWorkspace : IDisposable
 
 
 
-            foreach (string stem in Directory.EnumerateFiles(
+            foreach (string partFile in Directory.EnumerateFiles(
 
                 folder, "*.part", SearchOption.TopDirectoryOnly))
 
@@ -101,11 +101,11 @@ public sealed class DownloadWorkspace : IDisposable
                 // Only files named as a 32-digit N-format GUID are removed.
                 if (!Guid.TryParseExact(
 
-                    Path.GetFileNameWithoutExtension(stem), "N", out _)) continue;
+                    Path.GetFileNameWithoutExtension(partFile), "N", out _)) continue;
 
-                if (File.GetAttributes(stem).HasFlag(FileAttributes.ReparsePoint)) continue;
+                if (File.GetAttributes(partFile).HasFlag(FileAttributes.ReparsePoint)) continue;
 
-                  try { File.Delete(stem); }
+                  try { File.Delete(partFile); }
 
                   catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { }
 
