@@ -64,7 +64,7 @@ public partial class App : Application
             }
             // The window is never shown, so its content is laid out by hand at the target size
             // before bounds are read.
-            var root = (FrameworkElement)((System.Windows.Controls.ContentControl)target).Content;
+            var root = (FrameworkElement)target.Content;
             root.Measure(new Size(targetWidth, targetHeight));
             root.Arrange(new Rect(0, 0, targetWidth, targetHeight));
             root.UpdateLayout();

@@ -81,7 +81,7 @@ public partial class MainWindow : Window
 		SetStatus(statusKey, statusArguments); SetState(stateKey);
 		Update.Content = T[cancellation is null ? "Update" : "Cancel"];
 		VersionLabel.Text = clientVersion is null ? T["NotVerified"] : T.Format("Version", clientVersion);
-		LauncherBuildLabel.Text = T.Format("LauncherVersion", Services.LauncherSelfUpdater.CurrentVersion.ToString());
+		LauncherBuildLabel.Text = T.Format("LauncherVersion", LauncherSelfUpdater.CurrentVersion.ToString());
 		RefreshDestination();
 		RefreshDownload();
 		RefreshClientSize();
